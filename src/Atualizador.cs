@@ -140,12 +140,12 @@ namespace AldaZo.Launcher
 
         private string Destino(string caminho)
         {
-            // The trailing backslash matters: without it, a sibling folder such as "Jogo2" would
+            // The trailing separator matters: without it, a sibling folder such as "Jogo2" would
             // pass the prefix test for "Jogo". GetFullPath resolves any ".." first, so a manifest
             // path like "../x.dll" ends up outside the base and is refused before anything is
             // read, written or deleted.
-            string baseDir = Path.GetFullPath(inst.Jogo).TrimEnd('\\') + "\\";
-            string dest = Path.GetFullPath(Path.Combine(inst.Jogo, caminho.Replace('/', '\\')));
+            string baseDir = Path.GetFullPath(inst.Jogo).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string dest = Path.GetFullPath(Path.Combine(inst.Jogo, caminho.Replace('/', Path.DirectorySeparatorChar)));
             // The comparison ignores case because Windows paths do. A refusal here is raised as a
             // manifest error, not a disk error.
             if (!dest.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
@@ -237,12 +237,12 @@ namespace AldaZo.Launcher
             // modo reparar: arquivos fora do manifesto dentro da pasta (coisa do jogador)
             if (reparar)
             {
-                string baseDir = Path.GetFullPath(inst.Jogo).TrimEnd('\\') + "\\";
+                string baseDir = Path.GetFullPath(inst.Jogo).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (string f in Directory.GetFiles(inst.Jogo, "*", SearchOption.AllDirectories))
                 {
                     // This gives the path relative to the game folder, using '/' as the manifest
                     // does. Example: base "C:\J\" and file "C:\J\d\a.pak" give "d/a.pak".
-                    string rel = Path.GetFullPath(f).Substring(baseDir.Length).Replace('\\', '/');
+                    string rel = Path.GetFullPath(f).Substring(baseDir.Length).Replace(Path.DirectorySeparatorChar, '/');
                     // Paths already queued for deletion from the old state are left out, so
                     // nothing is deleted twice.
                     if (!esperados.Contains(rel) && !plano.Apagar.Contains(rel, StringComparer.OrdinalIgnoreCase))

@@ -124,7 +124,7 @@ namespace AldaZo.Launcher
             }
             // This is the DPI scale factor: 1.0 at 96 dpi and 1.5 at 144 dpi, so the glyph keeps
             // its physical size.
-            float s = DeviceDpi / 96f;
+            float s = Tema.Dpi / 96f;
             float cx = Width / 2f, cy = Height / 2f;
             float meio = 5f * s;
             using (Pen l = new Pen(sobre ? Tema.AmbarClaro : Tema.Texto2, 1.4f * s))
@@ -180,7 +180,7 @@ namespace AldaZo.Launcher
         {
             // One wheel notch (delta 120) scrolls 40 px at 96 dpi, or 60 px at 144 dpi. The offset
             // is clamped to 0..(alturaTotal - Height), so short content never scrolls.
-            rolagem = Math.Max(0, Math.Min(Math.Max(0, alturaTotal - Height), rolagem - e.Delta / 120f * 40f * DeviceDpi / 96f));
+            rolagem = Math.Max(0, Math.Min(Math.Max(0, alturaTotal - Height), rolagem - e.Delta / 120f * 40f * Tema.Dpi / 96f));
             Invalidate();
         }
         protected override void OnMouseMove(MouseEventArgs e)
@@ -207,7 +207,7 @@ namespace AldaZo.Launcher
         {
             Graphics g = e.Graphics;
             Tema.Qualidade(g);
-            float s = DeviceDpi / 96f;
+            float s = Tema.Dpi / 96f;
             using (GraphicsPath caminho = Tema.Arredondado(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 6 * s))
             {
                 using (SolidBrush fundo = new SolidBrush(Color.FromArgb(150, 20, 14, 9))) g.FillPath(fundo, caminho);
@@ -300,7 +300,7 @@ namespace AldaZo.Launcher
             // the dialog.
             try { using (System.IO.Stream s = typeof(Dialogo).Assembly.GetManifestResourceStream("icone.ico")) Icon = new Icon(s); } catch { }
 
-            float dpi = DeviceDpi / 96f;
+            float dpi = Tema.Dpi / 96f;
             // P converts 96-dpi layout units to device pixels, so 500 becomes 750 at 144 dpi.
             Func<float, int> P = v => (int)Math.Round(v * dpi);
             int w = P(500);
@@ -362,12 +362,12 @@ namespace AldaZo.Launcher
             if (fundo == null || fundo.Size != ClientSize)
             {
                 if (fundo != null) fundo.Dispose();
-                fundo = Tema.Fundo_(ClientSize, DeviceDpi / 96f);
+                fundo = Tema.Fundo_(ClientSize, Tema.Dpi / 96f);
             }
             e.Graphics.DrawImageUnscaled(fundo, 0, 0);
             Graphics g = e.Graphics;
             Tema.Qualidade(g);
-            float s = DeviceDpi / 96f;
+            float s = Tema.Dpi / 96f;
             Emblema.Desenhar(g, new RectangleF(24 * s, 20 * s, 44 * s, 44 * s), true);
             // The title is drawn from Text, so the form caption and the painted heading always
             // match.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using AldaZo.Comum;
 
 namespace AldaZo.Launcher
 {
@@ -225,9 +226,9 @@ namespace AldaZo.Launcher
         /// </summary>
         public bool JogoAberto(string exe)
         {
-            // Slashes are normalised so the path compares equal to the Windows-style MainModule
+            // Slashes are normalised so the path compares equal to the system-style MainModule
             // path.
-            string caminho = Path.GetFullPath(Path.Combine(Jogo, exe.Replace('/', '\\')));
+            string caminho = Path.GetFullPath(Path.Combine(Jogo, exe.Replace('/', Path.DirectorySeparatorChar)));
             foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)))
                 try
                 {

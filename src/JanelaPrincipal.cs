@@ -63,7 +63,7 @@ namespace AldaZo.Launcher
             at.Estado = Estado.Carregar(inst.ArquivoEstado);
             // Layout is designed at 96 DPI; S() scales every coordinate by this factor, so at 144
             // DPI S(960) is 1440.
-            k = DeviceDpi / 96f;
+            k = Tema.Dpi / 96f;
 
             Text = "Âmbar e Cinza";
             FormBorderStyle = FormBorderStyle.None;
@@ -345,9 +345,9 @@ namespace AldaZo.Launcher
                 Dialogo.Aviso("Âmbar e Cinza", "O jogo já está aberto.");
                 return;
             }
-            // Manifest paths use forward slashes and are converted to Windows separators before
+            // Manifest paths use forward slashes and are converted to the system separator before
             // they are joined with the game folder.
-            string exe = Path.Combine(inst.Jogo, manifesto.Executavel.Replace('/', '\\'));
+            string exe = Path.Combine(inst.Jogo, manifesto.Executavel.Replace('/', Path.DirectorySeparatorChar));
             try
             {
                 // The game starts in its own folder so relative paths inside it resolve; the
@@ -543,6 +543,15 @@ namespace AldaZo.Launcher
                 using (var bmp = new Bitmap(ClientSize.Width, ClientSize.Height))
                 {
                     DrawToBitmap(bmp, new Rectangle(Point.Empty, ClientSize));
+                    // O DrawToBitmap do Mono nao desenha os controles filhos: cada um vai por cima, no lugar dele.
+                    if (Type.GetType("Mono.Runtime") != null)
+                        using (var g = Graphics.FromImage(bmp))
+                            foreach (Control c in Controls)
+                                using (var f = new Bitmap(c.Width, c.Height))
+                                {
+                                    c.DrawToBitmap(f, new Rectangle(Point.Empty, c.Size));
+                                    g.DrawImage(f, c.Location);
+                                }
                     bmp.Save(captura, System.Drawing.Imaging.ImageFormat.Png);
                 }
                 Log.L("CAPTURA " + captura + " fase=" + fase + " etapa=" + etapa + " detalhe=" + detalhe + " erro=" + erro);
