@@ -372,7 +372,9 @@ namespace AldaZo.Launcher
             // Every link, whether from the news feed or from configuration, is checked against the
             // allowed addresses before the shell opens it.
             if (u == null || !Config.UrlPermitida(u)) return;
-            try { Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true }); }
+            // O shell-execute do Mono nao chega ao xdg-open com um endereco: ali ele e chamado direto.
+            try { Process.Start(Type.GetType("Mono.Runtime") != null ? new ProcessStartInfo("xdg-open", "\"" + u.AbsoluteUri + "\"")
+                                                                     : new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true }); }
             catch (Exception ex) { Log.L("AVISO navegador: " + ex.Message); }
         }
 
