@@ -48,16 +48,21 @@ namespace AldaZo.Publicador
                 corpo.Append(",\"launcher\":").Append(Entrada(launcher, Path.GetFileName(launcher), destino, versaoLauncher));
             corpo.Append("}");
 
+            File.WriteAllText(Path.Combine(destino, "manifesto.json"), Assinar(corpo.ToString(), chavePrivada), new UTF8Encoding(false));
+        }
+
+        /// <summary>O envelope que o launcher le: a chave, a assinatura e o corpo exato que foi assinado.</summary>
+        public static string Assinar(string corpo, string chavePrivada)
+        {
             byte[] assinatura;
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
                 string b64 = chavePrivada.Split('\n').First(l => l.Length > 0 && !l.StartsWith("#")).Trim();
                 rsa.ImportCspBlob(Convert.FromBase64String(b64));
-                assinatura = rsa.SignData(Encoding.UTF8.GetBytes(corpo.ToString()), "SHA256");
+                assinatura = rsa.SignData(Encoding.UTF8.GetBytes(corpo), "SHA256");
             }
-            string envelope = "{\"chave\":\"teste-local\",\"assinatura\":" + Json.Texto(Convert.ToBase64String(assinatura)) +
-                              ",\"corpo\":" + Json.Texto(corpo.ToString()) + "}";
-            File.WriteAllText(Path.Combine(destino, "manifesto.json"), envelope, new UTF8Encoding(false));
+            return "{\"chave\":\"teste-local\",\"assinatura\":" + Json.Texto(Convert.ToBase64String(assinatura)) +
+                   ",\"corpo\":" + Json.Texto(corpo) + "}";
         }
 
         /// <summary>Grava o objeto (gzip so quando fica menor) e devolve a entrada do manifesto.</summary>

@@ -115,8 +115,15 @@ namespace AldaZo.Testes
 
         public void Publicar(long serie, string canal = "beta", string launcher = null, string versaoLauncher = null)
         {
-            Publicador.Publicador.Publicar(Fonte, Servido, canal, serie, "0." + serie, "Beta", "roteiro.txt", launcher, versaoLauncher,
-                File.ReadAllText(Path.Combine(Repo, "stubs", "publicador", "chave_teste.privada")));
+            Publicador.Publicador.Publicar(Fonte, Servido, canal, serie, "0." + serie, "Beta", "roteiro.txt", launcher, versaoLauncher, ChavePrivada);
+        }
+
+        public static string ChavePrivada { get { return File.ReadAllText(Path.Combine(Repo, "stubs", "publicador", "chave_teste.privada")); } }
+
+        public string Manifesto
+        {
+            get { return File.ReadAllText(Path.Combine(Servido, "manifesto.json")); }
+            set { File.WriteAllText(Path.Combine(Servido, "manifesto.json"), value); }
         }
 
         public async Task<Atualizador> Atualizar(bool reparar = false)

@@ -26,7 +26,7 @@ namespace AldaZo.Testes
                 Assert.Equal(1, Estado.Carregar(c.Inst.ArquivoEstado).Serie);
                 // gz e puro, e o mesmo conteudo baixado uma vez so
                 Assert.Equal(2, c.Http.Faixas.Count);
-                Assert.Contains(Directory.GetFiles(c.Servido, "*.gz", SearchOption.AllDirectories), f => true);
+                Assert.NotEmpty(Directory.GetFiles(c.Servido, "*.gz", SearchOption.AllDirectories));
 
                 Atualizador segunda = await c.Atualizar();
                 Assert.Equal(0, segunda.Baixados);
@@ -108,16 +108,20 @@ namespace AldaZo.Testes
                 c.Publicar(1, launcher: novo, versaoLauncher: Atualizador.VersaoPropria);
                 File.WriteAllText(Path.Combine(c.Raiz, "launcher.json"), "{\"downloads\":\"" + c.Http.Url + "\"}");
 
-                using (var p = Cenario.Launcher(exe, "--raiz \"" + c.Raiz + "\" --captura x.png --captura-apos 60"))
-                    Assert.True(p.WaitForExit(60000));
-                Assert.Equal(File.ReadAllBytes(novo), File.ReadAllBytes(exe));
-                // o novo abriu e, ao abrir, apagou o .antigo
-                string log = Path.Combine(c.Raiz, "launcher.log");
-                for (int i = 0; i < 300 && File.Exists(exe + ".antigo"); i++) Thread.Sleep(100);
-                Assert.False(File.Exists(exe + ".antigo"));
-                Assert.Contains("LAUNCHER trocado", File.ReadAllText(log));
-                Assert.Equal(2, File.ReadAllLines(log).Count(l => l.Contains(" INICIO ")));
-                System.Diagnostics.Process.Start("pkill", "-f \"" + c.Raiz + "\"").WaitForExit();
+                try
+                {
+                    using (var p = Cenario.Launcher(exe, "--raiz \"" + c.Raiz + "\" --captura x.png --captura-apos 60"))
+                        Assert.True(p.WaitForExit(60000));
+                    Assert.Equal(File.ReadAllBytes(novo), File.ReadAllBytes(exe));
+                    // o novo abriu e, ao abrir, apagou o .antigo
+                    string log = Path.Combine(c.Raiz, "launcher.log");
+                    Func<int> inicios = () => File.ReadAllLines(log).Count(l => l.Contains(" INICIO "));
+                    for (int i = 0; i < 300 && inicios() < 2; i++) Thread.Sleep(100);
+                    Assert.Equal(2, inicios());
+                    Assert.False(File.Exists(exe + ".antigo"));
+                    Assert.Contains("LAUNCHER trocado", File.ReadAllText(log));
+                }
+                finally { System.Diagnostics.Process.Start("pkill", "-f \"" + c.Raiz + "\"").WaitForExit(); }
             }
         }
 
