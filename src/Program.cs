@@ -32,8 +32,11 @@ namespace AldaZo.Launcher
 
             Instalacao inst = new Instalacao(raiz, atalhos);
             Log.Arquivo = inst.ArquivoLog;
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
+            if (!(desinstalar && sim)) // desinstalar sem perguntar nao abre janela: dispensa a tela
+            {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+            }
 
             if (desinstalar)
             {
