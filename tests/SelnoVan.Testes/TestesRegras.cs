@@ -46,6 +46,22 @@ namespace AldaZo.Testes
         }
 
         [Fact]
+        public async Task SerieNovaApagaOQueSaiuDoManifestoEAPastaVazia()
+        {
+            using (Cenario c = new Cenario())
+            {
+                c.Publicar(1);
+                await c.Atualizar();
+                Directory.Delete(Path.Combine(c.Fonte, "dados", "copia"), true);
+                c.Publicar(2);
+                Atualizador at = await c.Atualizar();
+                Assert.Equal(1, at.Apagados);
+                Assert.False(Directory.Exists(c.Jogo("dados/copia")));
+                Assert.True(File.Exists(c.Jogo("dados/mundo.pak")));
+            }
+        }
+
+        [Fact]
         public void CaminhosEEntradasInvalidasSaoRecusados()
         {
             foreach (string c in new[] { "", "../x", "a/../b", "./a", "/abs", "a//b", "a\\b", "C:x", "a/" })

@@ -117,7 +117,7 @@ namespace AldaZo.Testes
                     string log = Path.Combine(c.Raiz, "launcher.log");
                     Func<int> inicios = () => File.ReadAllLines(log).Count(l => l.Contains(" INICIO "));
                     for (int i = 0; i < 300 && inicios() < 2; i++) Thread.Sleep(100);
-                    Assert.Equal(2, inicios());
+                    Assert.True(inicios() == 2, File.ReadAllText(log));
                     Assert.False(File.Exists(exe + ".antigo"));
                     Assert.Contains("LAUNCHER trocado", File.ReadAllText(log));
                 }
