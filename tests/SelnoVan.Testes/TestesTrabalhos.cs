@@ -117,7 +117,10 @@ namespace AldaZo.Testes
                     string log = Path.Combine(c.Raiz, "launcher.log");
                     Func<int> inicios = () => File.ReadAllLines(log).Count(l => l.Contains(" INICIO "));
                     for (int i = 0; i < 300 && inicios() < 2; i++) Thread.Sleep(100);
-                    Assert.True(inicios() == 2, File.ReadAllText(log));
+                    // sem o segundo INICIO, a mensagem mostra o log e os processos que citam a raiz
+                    Assert.True(inicios() == 2, File.ReadAllText(log) + string.Join("\n", Directory.GetDirectories("/proc")
+                        .Select(d => { try { return File.ReadAllText(d + "/cmdline").Replace('\0', ' '); } catch { return ""; } })
+                        .Where(l => l.Contains(c.Raiz))));
                     Assert.False(File.Exists(exe + ".antigo"));
                     Assert.Contains("LAUNCHER trocado", File.ReadAllText(log));
                 }
