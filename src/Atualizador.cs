@@ -439,9 +439,10 @@ namespace AldaZo.Launcher
         public async Task<string> BaixarObjeto(ArquivoManifesto a, CancellationToken ct)
         {
             string parte = Parte(a);                                      // ...\Baixando\<sha>[.gz].parte
-            // The decompressed output goes to a name built only from the sha. The caller moves it
-            // into place.
-            string novo = Path.Combine(inst.Baixando, a.Sha256 + ".novo"); // sempre um único destino
+            // The decompressed output is named like the partial, sha plus gz, so the same sha with
+            // the other gz flag, downloading at the same time, writes its own file. The caller moves
+            // it into place.
+            string novo = Path.ChangeExtension(parte, ".novo");           // ...\Baixando\<sha>[.gz].novo
             Uri url = cfg.UrlDe(a.Objeto);
             int falhasConteudo = 0;
             for (int tentativa = 1; ; tentativa++)
@@ -455,10 +456,8 @@ namespace AldaZo.Launcher
                     if (tem > a.BytesDownload)
                     {
                         // parcial maior que o objeto (lixo de outra coisa): descarta
+                        // Its bytes were never counted as progress, so nothing is taken off it.
                         File.Delete(parte);
-                        // The discarded bytes are taken back off the progress counter because they
-                        // were counted when the pass started.
-                        Interlocked.Add(ref BytesFeitos, -tem);
                         tem = 0;
                     }
                     if (tem < a.BytesDownload)

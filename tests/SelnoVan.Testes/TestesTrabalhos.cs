@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -31,6 +32,20 @@ namespace AldaZo.Testes
                 Atualizador segunda = await c.Atualizar();
                 Assert.Equal(0, segunda.Baixados);
                 Assert.Equal(0, segunda.ConferirTotal);
+
+                // o mesmo sha com e sem gz, baixados juntos: cada um no seu arquivo temporario
+                byte[] puro = File.ReadAllBytes(Path.Combine(c.Fonte, "dados", "mundo.pak"));
+                string sha = Hash.Sha256Arquivo(Path.Combine(c.Fonte, "dados", "mundo.pak"), null);
+                string objeto = "objetos/" + sha.Substring(0, 2) + "/" + sha;
+                using (var gz = new GZipStream(File.Create(Path.Combine(c.Servido, objeto + ".gz")), CompressionMode.Compress))
+                    gz.Write(puro, 0, puro.Length);
+                string[] prontos = await Task.WhenAll(new[] { 0, 1 }.Select(gz => segunda.BaixarObjeto(new ArquivoManifesto
+                {
+                    Caminho = "dados/mundo.pak", Sha256 = sha, Tamanho = puro.Length, Gz = gz, Objeto = objeto + (gz > 0 ? ".gz" : ""),
+                    BytesDownload = new FileInfo(Path.Combine(c.Servido, objeto + (gz > 0 ? ".gz" : ""))).Length
+                }, CancellationToken.None)));
+                Assert.NotEqual(prontos[0], prontos[1]);
+                foreach (string pronto in prontos) Assert.Equal(puro, File.ReadAllBytes(pronto));
             }
         }
 
