@@ -92,6 +92,7 @@ namespace AldaZo.Launcher
                 // The clip is restored before the outline is stroked, because a pen clipped to its
                 // own path would lose half its width.
                 g.Clip = area;
+                area.Dispose();
                 using (Pen l = new Pen(Tema.Borda, 1f)) g.DrawPath(l, caminho);
             }
         }

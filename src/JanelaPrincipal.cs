@@ -146,8 +146,8 @@ namespace AldaZo.Launcher
                 if (captura != null)
                 {
                     // The one-shot timer stops itself on its first tick so the capture happens
-                    // exactly once.
-                    var t = new System.Windows.Forms.Timer { Interval = (int)(this.capturaApos * 1000) };
+                    // exactly once. A delay under 1 ms waits 1 ms: the timer refuses an interval of 0.
+                    var t = new System.Windows.Forms.Timer { Interval = Math.Max(1, (int)(this.capturaApos * 1000)) };
                     t.Tick += delegate { t.Stop(); Capturar(); };
                     t.Start();
                 }
