@@ -363,7 +363,7 @@ namespace AldaZo.Launcher
             if (fundo == null || fundo.Size != ClientSize)
             {
                 if (fundo != null) fundo.Dispose();
-                fundo = Tema.Fundo_(ClientSize, Tema.Dpi / 96f);
+                fundo = Tema.ImagemDeFundo(ClientSize, Tema.Dpi / 96f);
             }
             e.Graphics.DrawImageUnscaled(fundo, 0, 0);
             Graphics g = e.Graphics;

@@ -455,7 +455,7 @@ namespace AldaZo.Launcher
             if (fundo == null || fundo.Size != ClientSize)
             {
                 if (fundo != null) fundo.Dispose();
-                fundo = Tema.Fundo_(ClientSize, k);
+                fundo = Tema.ImagemDeFundo(ClientSize, k);
             }
             e.Graphics.DrawImageUnscaled(fundo, 0, 0);
         }
