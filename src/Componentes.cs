@@ -86,8 +86,8 @@ namespace AldaZo.Launcher
                     using (LinearGradientBrush brilho = new LinearGradientBrush(new RectangleF(0, 0, Width, Height), Tema.AmbarClaro, Tema.AmbarEscuro, 90f))
                         g.FillRectangle(brilho, cheio);
                     // reflexo
-                    using (SolidBrush ref2 = new SolidBrush(Color.FromArgb(60, 255, 255, 255)))
-                        g.FillRectangle(ref2, cheio.X, cheio.Y, cheio.Width, cheio.Height * 0.4f);
+                    using (SolidBrush reflexo = new SolidBrush(Color.FromArgb(60, 255, 255, 255)))
+                        g.FillRectangle(reflexo, cheio.X, cheio.Y, cheio.Width, cheio.Height * 0.4f);
                 }
                 // The clip is restored before the outline is stroked, because a pen clipped to its
                 // own path would lose half its width.
@@ -226,7 +226,7 @@ namespace AldaZo.Launcher
 
             if (itens.Count == 0)
             {
-                TextRenderer.DrawText(g, aviso, Tema.Corpo, new Rectangle((int)margem, (int)margem, (int)largura, (int)Height), Tema.Texto3,
+                TextRenderer.DrawText(g, aviso, Tema.Corpo, new Rectangle((int)margem, (int)margem, (int)largura, Height), Tema.Texto3,
                     TextFormatFlags.WordBreak);
                 // An empty list has no scrollable height, so the wheel clamp falls back to zero.
                 alturaTotal = 0; return;
@@ -251,7 +251,7 @@ namespace AldaZo.Launcher
                 if (n.Link != null)
                 {
                     RectangleF area = new RectangleF(margem, y + 2 * s, 120 * s, 18 * s);
-                    TextRenderer.DrawText(g, "Saiba mais ›", Tema.CorpoNegrito, System.Drawing.Rectangle.Round(area), Tema.Ambar, TextFormatFlags.SingleLine);
+                    TextRenderer.DrawText(g, "Saiba mais ›", Tema.CorpoNegrito, Rectangle.Round(area), Tema.Ambar, TextFormatFlags.SingleLine);
                     areas.Add(Tuple.Create(area, n.Link));
                     y += 22 * s;
                 }

@@ -28,7 +28,7 @@ namespace AldaZo.Launcher
         private readonly PainelNovidades novidades;
         private readonly System.Windows.Forms.Timer relogio = new System.Windows.Forms.Timer { Interval = 150 };
         private readonly System.Windows.Forms.Timer relogioStatus = new System.Windows.Forms.Timer { Interval = 60000 };
-        private readonly System.Globalization.CultureInfo br = new System.Globalization.CultureInfo("pt-BR");
+        private readonly CultureInfo br = new CultureInfo("pt-BR");
         private readonly string captura;
         private readonly double capturaApos;
         private CancellationTokenSource cts;
