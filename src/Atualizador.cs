@@ -21,7 +21,7 @@ namespace AldaZo.Launcher
     ///   1. baixa o manifesto e CHECA A ASSINATURA (ou para aqui, antes de tocar no
     ///      disco);
     ///   2. CONFERE cada arquivo do manifesto contra tamanho + sha256, procurando
-    ///      primeiro no estado que ele guardou da última vez (instalado.json): o que
+    ///      primeiro no estado que ele guardou da última vez (estado.json): o que
     ///      já está bom não é lido de novo;
     ///   3. apaga o que sobrou que não é do manifesto (o jogo não pode sobrar lixo
     ///      que mude os reparos);
@@ -51,7 +51,7 @@ namespace AldaZo.Launcher
 
         public Estado Estado;
 
-        // ---- progresso (lido pelo launcher.cs, em outra thread) ----
+        // ---- progresso (lido pela JanelaPrincipal, em outra thread) ----
         public long BytesTotal;     // bytes que falta baixar (depois da verificação)
         public long BytesFeitos;    // já baixados NESTA passada (inclui conferências)
         public long BytesRede;      // só o que veio pela internet (descartado ou não)
@@ -687,7 +687,7 @@ namespace AldaZo.Launcher
                 if (!Directory.Exists(inst.Raiz)) return;
                 // The pattern matches both the fixed ".antigo" backup and the names with ticks
                 // left by earlier replacements.
-                foreach (string f in Directory.GetFiles(inst.Raiz, "SelnoVan.exe*.antigo"))
+                foreach (string f in Directory.GetFiles(inst.Raiz, Instalacao.NomeExe + "*.antigo"))
                     try { File.Delete(f); } catch { }
                 string copia = inst.ExeInstalado + ".copia";
                 if (File.Exists(copia)) try { File.Delete(copia); } catch { }

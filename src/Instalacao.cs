@@ -211,7 +211,7 @@ namespace AldaZo.Launcher
             {
                 string nome = Path.GetFileName(e).ToLowerInvariant();
                 // Coisas do launcher: pastas dele, o exe e suas copias, o log, o estado e a config.
-                if (nome == "jogo" || nome == "baixando" || nome.StartsWith("selnovan.exe") ||
+                if (nome == "jogo" || nome == "baixando" || nome.StartsWith(NomeExe.ToLowerInvariant()) ||
                     nome.StartsWith("launcher.log") || nome.StartsWith("estado.json") || nome == "launcher.json")
                     continue;
                 Log.L("AVISO a raiz tem " + nome + ": nao apago a pasta inteira, so o que e do launcher");
